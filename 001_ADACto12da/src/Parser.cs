@@ -82,7 +82,7 @@ namespace ADACto12da
             }
             Console.WriteLine(" " + manholes.Count + " pits read");
 
-            Console.Write("Reading pits...");
+            Console.Write("Reading pipes...");
             XmlNodeList pipe_nodes = element.GetElementsByTagName("Pipe");
             foreach (XmlNode node in pipe_nodes) {
                 XmlElement ele = node as XmlElement;

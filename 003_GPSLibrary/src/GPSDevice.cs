@@ -221,6 +221,11 @@ namespace GPSLibrary
            return _published_bundle;
         }
 
+        /// <summary>
+        /// The latest published bundle, without marking it as read.
+        /// </summary>
+        internal ISentenceBundle PublishedBundle { get { return _published_bundle; } }
+
 
         [ComVisible(true)]
         public void RegisterSentenceCallback(IntPtr function_pointer)

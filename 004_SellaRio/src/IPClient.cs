@@ -140,6 +140,11 @@ namespace SellaRio
         [System.Runtime.InteropServices.ComVisible(true)]
         public void Disconnect()
         {
+            if (_objPort != null)
+                _objPort.Created = false;
+
+            if (_objClient != null)
+                _objClient.Close();
         }
 
         #endregion Connect/Disconnect

@@ -39,7 +39,7 @@ namespace GPSLibrary.NMEAReaders
             // This logic deals with simulating the arrival of sentences in bundles, thus we 
             // continue feeding sentences to the provider until the utc time of the 'bundle' 
             // we are 'simulating' is transmitted
-            SentenceBundle current_bundle = _gps_device.GetSentenceBundle() as SentenceBundle;
+            SentenceBundle current_bundle = _gps_device.PublishedBundle as SentenceBundle;
             // MinValue stands for no bundle yet, which GPSDevice publishes when the first sentence
             // arrives.
             DateTime last_time = DateTime.MinValue;
@@ -57,7 +57,7 @@ namespace GPSLibrary.NMEAReaders
                 if (_index >= _sentences.Count)
                     _index = 0;
                 HandleSentenceReceived(current_sentence);
-                current_bundle = _gps_device.GetSentenceBundle() as SentenceBundle;
+                current_bundle = _gps_device.PublishedBundle as SentenceBundle;
                 if (current_bundle != null)
                     bundle_not_sent = current_bundle.GetRawUTCTime() == last_time;
             }
