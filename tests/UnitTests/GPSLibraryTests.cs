@@ -26,6 +26,10 @@ namespace UnitTests
 
         delegate void Bundle_Callback();
 
+        static int _callbacks = 0;
+        // Static, so the native callback stays valid while a tick that began before Stop ends.
+        static Bundle_Callback _callback = () => Interlocked.Increment(ref _callbacks);
+
         static string Write_File(params string[] lines)
         {
             string file = Path.GetTempFileName();
@@ -56,17 +60,15 @@ namespace UnitTests
         public void TextFileIsPlayedAsBundlesOfOneTime()
         {
             GPSDevice device = new GPSDevice();
-            int callbacks = 0;
-            Bundle_Callback callback = () => Interlocked.Increment(ref callbacks);
             device.FromTextFile(Write_File(GGA_1, RMC_1, BAD_CHECKSUM, GGA_2, RMC_2, GGA_3), 100);
-            device.RegisterSentenceCallback(Marshal.GetFunctionPointerForDelegate(callback));
+            device.RegisterSentenceCallback(Marshal.GetFunctionPointerForDelegate(_callback));
 
             Assert.True(device.Start().IsResponseOk());
             List<ISentenceBundle> bundles = Poll(device, 6);
             device.Stop();
 
             Assert.Equal(6, bundles.Count);
-            Assert.True(callbacks >= bundles.Count);
+            Assert.True(_callbacks >= bundles.Count);
             Assert.True(device.IsConnectionOk());
             Assert.False(device.HasSentenceBundle() && device.GetSentenceBundle() == null);
             ISentenceBundle first = bundles.First(b => b.GetSentence(0).GetSentence() == GGA_1);
@@ -89,7 +91,6 @@ namespace UnitTests
             Assert.True(device.Restart().IsResponseOk());
             Assert.Single(Poll(device, 1));
             device.Stop();
-            GC.KeepAlive(callback);
         }
 
         [Fact]
