@@ -37,6 +37,29 @@ namespace UnitTests
 			return objConnection;
 		}
 
+		static Connection ServicesDiscovered( )
+		{
+			Connection objConnection = Discovered( );
+			objConnection.DiscoverServices( "Test GPS" );
+			while ( objConnection.IsDiscoveringServices( "Test GPS" ) )
+				Thread.Sleep( 20 );
+			return objConnection;
+		}
+
+		/// <summary>
+		/// Plays the program that opens the virtual port: a line from the device comes out of the
+		/// port, and a line written into the port reaches the device.
+		/// </summary>
+		static void AssertRelayed( int iPort, RemoteService objService )
+		{
+			VPort objPort = VPort.Find( iPort );
+			objPort.Open( );
+			Send( objService.DeviceStream, "$GPGGA\r\n" );
+			Assert.Equal( "$GPGGA\r\n", objPort.Read( 5000 ) );
+			objPort.Write( "$PMTK\r\n" );
+			Assert.Equal( "$PMTK\r\n", Receive( objService.DeviceStream ) );
+		}
+
 		static void Send( Stream objStream, string strText )
 		{
 			byte[] arrText = Encoding.ASCII.GetBytes( strText );
@@ -115,10 +138,7 @@ namespace UnitTests
 		[Fact]
 		public void HandsTheServiceStreamOver( )
 		{
-			Connection objConnection = Discovered( );
-			objConnection.DiscoverServices( "Test GPS" );
-			while ( objConnection.IsDiscoveringServices( "Test GPS" ) )
-				Thread.Sleep( 20 );
+			Connection objConnection = ServicesDiscovered( );
 
 			IntPtr objPointer = objConnection.GetPtrToStream( "Test GPS", "Serial Port" );
 			Stream objStream = ( Stream )GCHandle.FromIntPtr( objPointer ).Target;
@@ -136,18 +156,9 @@ namespace UnitTests
 		[Fact]
 		public void RedirectsTheServiceToAVirtualPort( )
 		{
-			Connection objConnection = Discovered( );
-			objConnection.DiscoverServices( "Test GPS" );
-			while ( objConnection.IsDiscoveringServices( "Test GPS" ) )
-				Thread.Sleep( 20 );
-
+			Connection objConnection = ServicesDiscovered( );
 			int iPort = objConnection.RedirectStreamToPort( "Test GPS", "Serial Port" );
-			VPort objPort = VPort.Find( iPort );
-			objPort.Open( );
-			Send( s_objGpsPort.DeviceStream, "$GPGGA\r\n" );
-			Assert.Equal( "$GPGGA\r\n", objPort.Read( 5000 ) );
-			objPort.Write( "$PMTK\r\n" );
-			Assert.Equal( "$PMTK\r\n", Receive( s_objGpsPort.DeviceStream ) );
+			AssertRelayed( iPort, s_objGpsPort );
 			objConnection.Disconnect( );
 			Assert.Null( VPort.Find( iPort ) );
 
@@ -156,12 +167,7 @@ namespace UnitTests
 			objConnection.Start( );
 			iPort = objConnection.RedirectStreamToPortViaAddress( "00:10:60:00:00:02#3", "Test Logger", "Serial Port" );
 			Assert.Equal( "00:10:60:00:00:02#3", objConnection.GetConnectedDeviceAddress( ) );
-			objPort = VPort.Find( iPort );
-			objPort.Open( );
-			Send( s_objLoggerPort.DeviceStream, "logged\r\n" );
-			Assert.Equal( "logged\r\n", objPort.Read( 5000 ) );
-			objPort.Write( "dump\r\n" );
-			Assert.Equal( "dump\r\n", Receive( s_objLoggerPort.DeviceStream ) );
+			AssertRelayed( iPort, s_objLoggerPort );
 			objConnection.Disconnect( );
 			Assert.Null( VPort.Find( iPort ) );
 		}
