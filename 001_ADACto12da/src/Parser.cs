@@ -56,8 +56,8 @@ namespace ADACto12da
                 success = parse_stormwater(nodes[0] as XmlElement, writer);
             writer.Close();
 
-            // Always returns true, so the "Error!" branch in Main never runs from this path.
-            return true;
+            // False when the export holds no stormwater network, so Main reports "Error!".
+            return success;
         }
         bool parse_stormwater(XmlElement element, StreamWriter writer)
         {
@@ -195,10 +195,13 @@ namespace ADACto12da
                 Console.WriteLine("Running pass " + pass_num + ", " + search_pipes.Count + " pipes left to parse!");
                 ++pass_num;
                 ArrayList end_pipes = find_eol_pipes(search_pipes);
+                // Pipes that form a closed loop have no end pipe; the loop is opened at its first pipe.
+                if (end_pipes.Count == 0)
+                    end_pipes.Add(search_pipes[0]);
                 foreach (Pipe pipe in end_pipes) {
                     // A pipe already used in an earlier line is never reused, so each pipe appears
                     // in at most one line.
-                    ArrayList result = find_longest_path(pipe, used_pipes, new ArrayList());
+                    ArrayList result = find_longest_path(pipe, used_pipes, new ArrayList { pipe });
                     foreach (Pipe pipe2 in result) {
                         used_pipes.Add(pipe2);
                         search_pipes.Remove(pipe2);

@@ -32,8 +32,7 @@ namespace ADACto12da
                 if (child == null)
                     return Parser.NULL_VALUE;
 
-                // double.Parse uses the current culture, so a decimal point in the XML can be
-                // misread on machines whose culture uses a comma.
+                // double.Parse uses the current culture, which Main sets to the invariant one.
                 return double.Parse(child.InnerText);
             }
         }

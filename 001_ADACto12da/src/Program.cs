@@ -10,6 +10,9 @@ namespace ADACto12da
     {
         static void Main(string[] args)
         {
+            // The XML and the 12da file write numbers with a decimal point, whatever the machine's
+            // culture.
+            System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
             if (args.Length < 2) {
                 Console.WriteLine("Syntax: ADACto12da <XML file> <output file>");
                 return;

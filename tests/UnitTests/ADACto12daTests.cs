@@ -23,7 +23,12 @@ namespace UnitTests
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ADACto12da.dll"));
             foreach (string arg in args)
                 info.ArgumentList.Add(arg);
+            // A culture whose decimal separator is a comma, as on many users' machines.
+            info.Environment["LANG"] = "de_DE.UTF-8";
             using Process process = Process.Start(info);
+            // A converter that never ends is stopped, so its test fails on the exit code.
+            if (!process.WaitForExit(10000))
+                process.Kill();
             string output = process.StandardOutput.ReadToEnd();
             string error = process.StandardError.ReadToEnd();
             process.WaitForExit();
@@ -61,6 +66,22 @@ namespace UnitTests
             Assert.Contains("      chainage   20\n", Pit(text, "D"));
             Assert.Contains("   pipe {\n      name   \"C to B\"\n      us_level   1\n      ds_level   0.5\n", text);
             Assert.Contains("   data {\n      0 0 10 0 0\n      30 40 11 0 0\n      30 100 12 0 0\n\n   }\n", text);
+        }
+
+        [Fact]
+        public void ClosedLoopOfPipesBecomesOneString()
+        {
+            string input = Export(
+                string.Format(PIT, "A", "0 0", "10") + string.Format(PIT, "B", "30 40", "11") + string.Format(PIT, "C", "30 100", "12") +
+                string.Format(PIPE, "Ring", "A", "B") + string.Format(PIPE, "Ring", "B", "C") + string.Format(PIPE, "Ring", "C", "A"));
+            string output = Path.GetTempFileName();
+
+            Assert.Equal(0, Run(input, output).exit_code);
+            string text = File.ReadAllText(output);
+            Assert.Equal(1, text.Split("string drainage {").Length - 1);
+            Assert.Equal(3, text.Split("   pipe {").Length - 1);
+            foreach (string name in new[] { "A to B", "B to C", "C to A" })
+                Assert.Contains("name   \"" + name + "\"", text);
         }
 
         [Fact]
