@@ -106,7 +106,7 @@ namespace GPSLibrary
         /// </summary>
         private List<ISentence> _accumulating_sentences = new List<ISentence>();
         private DateTime _accumulation_time = DateTime.MinValue;
-        private DateTime _last_consumed_time = DateTime.MinValue;
+        private ISentenceBundle _consumed_bundle = null;
         private ISentenceBundle _published_bundle = null;
         /// <summary>
         /// Starts at construction time, so IsConnectionOk is true for the first five seconds even
@@ -122,7 +122,8 @@ namespace GPSLibrary
         [ComVisible(true)]
         public IResponse FromSerialDevice(string com_port, int baud)
         {
-            // Replaces any earlier reader without stopping it, so the old source can keep running.
+            // The earlier reader is stopped, so its port or file no longer delivers sentences.
+            Stop();
             _nmea_reader = new SerialReader(this, com_port, baud);
             _nmea_reader.SentenceReceived += new SentenceReceivedHandler(HandleSentence);
             return Response.Ok();
@@ -131,6 +132,7 @@ namespace GPSLibrary
         [ComVisible(true)]
         public IResponse FromTextFile(string file, int interval)
         {
+            Stop();
             _nmea_reader = new FileReader(this, file, interval);
             _nmea_reader.SentenceReceived += new SentenceReceivedHandler(HandleSentence);
             return Response.Ok();
@@ -139,11 +141,14 @@ namespace GPSLibrary
         [ComVisible(true)]
         public IResponse FromVirtualPort()
         {            
-            // An existing virtual port reader is reused, but the handler is added again, so
-            // calling this twice delivers each sentence twice.
+            // An existing virtual port reader is reused, and its handler is attached only once.
             VirtualPortReader reader = _nmea_reader as VirtualPortReader;
             if (reader == null)
+            {
+                Stop();
                 _nmea_reader = new VirtualPortReader(this);                
+            }
+            _nmea_reader.SentenceReceived -= new SentenceReceivedHandler(HandleSentence);
             _nmea_reader.SentenceReceived += new SentenceReceivedHandler(HandleSentence);
             return Response.Ok();
         }
@@ -162,6 +167,7 @@ namespace GPSLibrary
             VirtualPortReader reader = _nmea_reader as VirtualPortReader;
             if (reader == null)
             {
+                Stop();
                 reader = new VirtualPortReader(this);
                 _nmea_reader = reader;                
             }
@@ -209,16 +215,16 @@ namespace GPSLibrary
         public bool HasSentenceBundle()
         {
             // True only once per published bundle; GetSentenceBundle marks it as read.
-            return (_published_bundle != null && _last_consumed_time != _accumulation_time);
+            return (_published_bundle != null && _consumed_bundle != _published_bundle);
         }
 
         [ComVisible(true)]
         public ISentenceBundle GetSentenceBundle()
         {
-             // These fields are read outside the lock, so a bundle published at the same moment
-             // may be marked as read without being returned.
-             _last_consumed_time = _accumulation_time;
-           return _published_bundle;
+             // The bundle marked as read is the one returned, even if a newer one is published
+             // meanwhile.
+             _consumed_bundle = _published_bundle;
+           return _consumed_bundle;
         }
 
         /// <summary>
@@ -276,7 +282,8 @@ namespace GPSLibrary
             // Exactly one '*' is required; example: "$GPGGA,...*47" splits into the body and "47".
             string[] split = sentence.Split('*');
 
-            if (split.Length != 2)
+            // A line that starts with '*' has no sentence to check.
+            if (split.Length != 2 || split[0].Length == 0)
                 return false; 
             
             string sub = split[0];

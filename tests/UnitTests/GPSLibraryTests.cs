@@ -22,6 +22,7 @@ namespace UnitTests
         const string GGA_2 = "$GPGGA,092751.00,5321.5803,N,00630.3375,W,1,8,1.03,61.7,M,55.2,M,,*42";
         const string RMC_2 = "$GPRMC,092751.00,A,5321.5803,N,00630.3375,W,0.02,31.66,280511,,,A*77";
         const string GGA_3 = "$GPGGA,092752.00,5321.5805,N,00630.3379,W,1,8,1.03,61.7,M,55.2,M,,*4B";
+        const string GSA = "$GPGSA,A,3,04,05,,09,12,,,24,,,,,2.5,1.3,2.1*39";
         const string BAD_CHECKSUM = "$GPRMC,092751.00,V,0000.0000,N,00000.0000,W,0.02,31.66,280511,,,A*77";
 
         delegate void Bundle_Callback();
@@ -132,6 +133,12 @@ namespace UnitTests
             ISentenceBundle bundle = device.GetSentenceBundle();
             Assert.Equal(new[] { GGA_1, RMC_1 }, new[] { bundle.GetSentence(0).GetSentence(), bundle.GetSentence(1).GetSentence() });
             Assert.False(device.HasSentenceBundle());
+
+            // Line noise is dropped; each sentence with no time makes a bundle of its own.
+            other_side.Write("*47\r\n" + GSA + "\r\n");
+            Assert.Equal(GGA_2, device.GetSentenceBundle().GetSentence(0).GetSentence());
+            other_side.Write(GSA + "\r\n");
+            Assert.True(device.HasSentenceBundle());
 
             device.Stop();
             Assert.Null(VPort.Find(port));

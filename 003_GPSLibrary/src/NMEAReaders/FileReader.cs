@@ -32,8 +32,7 @@ namespace GPSLibrary.NMEAReaders
 
         private void HandleTimer(object sender, ElapsedEventArgs e)
         {
-            // Stop clears the list, so this guard does not keep a tick that was already queued
-            // from indexing an empty list.
+            // Stop clears the list; a tick that was already queued then feeds nothing below.
             if (_index >= _sentences.Count)
                 _index = 0;
             // This logic deals with simulating the arrival of sentences in bundles, thus we 
@@ -47,10 +46,12 @@ namespace GPSLibrary.NMEAReaders
                 last_time = current_bundle.GetRawUTCTime();
             bool bundle_not_sent = true;
             // Feeding continues until a sentence with a new timestamp causes a bundle to be
-            // published. If no bundle exists yet, or the file has only one distinct time or no
-            // valid checksums, this never ends.
-            while (bundle_not_sent)
+            // published, for one pass over the file at most, so a file with only one distinct
+            // time or no valid checksums does not hold the timer thread.
+            int fed = 0;
+            while (bundle_not_sent && fed < _sentences.Count)
             {                
+                fed++;
                 string current_sentence = _sentences[_index];
                 _index++;
                 // Wraps to the start so the recording plays forever.
@@ -63,8 +64,9 @@ namespace GPSLibrary.NMEAReaders
             }
 
             // Restarted only after the whole group is sent, so the interval is measured between
-            // groups, not fixed-rate ticks.
-            _timer.Start(); 
+            // groups, not fixed-rate ticks; not after Stop, which empties the list.
+            if (_sentences.Count > 0)
+                _timer.Start(); 
         }
 
         public override bool IsConnected()

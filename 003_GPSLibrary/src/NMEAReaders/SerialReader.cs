@@ -27,9 +27,8 @@ namespace GPSLibrary.NMEAReaders
 
         public override bool IsConnected()
         {
-            // BaseStream is read before IsOpen, and on a closed port that access throws, so a call
-            // after Stop raises an exception.
-            return _serial_port.BaseStream.CanRead && _serial_port.IsOpen;
+            // IsOpen is tested first, because BaseStream throws on a closed port.
+            return _serial_port.IsOpen && _serial_port.BaseStream.CanRead;
         }
         
         /// <summary>
@@ -39,8 +38,8 @@ namespace GPSLibrary.NMEAReaders
         {
             _is_running = false;
             _base_stream = null;
-            // Closing the port stops DataReceived, but the handlers stay attached, so a later
-            // Start adds a second copy of each.
+            // Closing the port stops DataReceived; the handlers stay attached, and Start attaches
+            // them only once.
             _serial_port.Close();  
             return Response.Ok();
         }
@@ -57,8 +56,10 @@ namespace GPSLibrary.NMEAReaders
                 // Null bytes are dropped before they reach the buffer, so they never end up inside
                 // a sentence.
                 _serial_port.DiscardNull = true;
-                // These subscriptions are repeated on every Start; after a Stop and Start, each
-                // chunk is handled twice.
+                // Any subscriptions from an earlier Start are removed first, so each chunk is
+                // handled once.
+                _serial_port.DataReceived -= new SerialDataReceivedEventHandler(HandleSerialData);
+                _serial_port.ErrorReceived -= new SerialErrorReceivedEventHandler(_serial_port_ErrorReceived);
                 _serial_port.DataReceived += new SerialDataReceivedEventHandler(HandleSerialData);
                 _serial_port.ErrorReceived += new SerialErrorReceivedEventHandler(_serial_port_ErrorReceived);
                 _serial_port.Open();
