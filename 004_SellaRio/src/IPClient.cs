@@ -76,8 +76,8 @@ namespace SellaRio
         [System.Runtime.InteropServices.ComVisible(true)]
         public IResponseMessage Connect(String strIP, Int32 iPort)
         {
-            // A new client is made on every call; an earlier client, socket and port are not
-            // closed here.
+            // A new client is made on every call; an earlier client and port are closed first.
+            Disconnect();
             _objClient = new TcpClient();
 
             try
@@ -86,6 +86,7 @@ namespace SellaRio
             }
             catch (System.Exception e)
             {
+                _objClient.Close();
                 return ResponseMessage.Error(
                     "Could not connect to " + strIP + ":" + iPort + ", Error :- " + e.Message);
             }
@@ -97,9 +98,10 @@ namespace SellaRio
             int serialPort = GetAvailablePort();
 
             // GetAvailablePort returns -1 when COM1 to COM25 are all taken; the TCP connection
-            // stays open in that case.
+            // is closed in that case.
             if (serialPort <= 0)
             {
+                _objClient.Close();
                 return ResponseMessage.Error(
                     "Could not find a valid port number to use!");
             }
@@ -177,6 +179,9 @@ namespace SellaRio
 
                     _objPort.DataToPort(data);
                 }
+                // A 0-byte receive means the host closed the connection, so the client is closed.
+                else
+                    _objClient.Close();
 
                 // No new receive is posted once the socket reports disconnected, which ends the
                 // receive loop.

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using SellaRio;
 using SerialNET;
 using Xunit;
@@ -50,6 +51,11 @@ namespace UnitTests
 			Assert.Equal( "", Receive( objSecond ) );
 			Assert.False( objClient.IsConnected( ) );
 			Assert.Null( VPort.Find( iComPort ) );
+
+			// The server closing its side ends the relay as well.
+			objClient.Connect( "127.0.0.1", iPort );
+			objListener.AcceptSocket( ).Close( );
+			Assert.True( SpinWait.SpinUntil( ( ) => !objClient.IsConnected( ), 5000 ) );
 			objListener.Stop( );
 
 			objResponse = objClient.Connect( "127.0.0.1", iPort );
