@@ -180,18 +180,26 @@ namespace MiniDumpHandler
         // from the registry.
         if (!objProxy.Address.StartsWith("NOPROXY"))
         {
-          // save proxy details to registry for use by other apps
-          RegistryKey objLM = Registry.LocalMachine.CreateSubKey("SOFTWARE\\oblazo");
-          RegistryKey objKey = objLM.CreateSubKey("ProxySettings");
-          objKey.SetValue("Address", objProxy.Address);
-          objKey.SetValue("Port", objProxy.Port);
-          objKey.Close();
-          objLM.Close();
+          // save proxy details to registry for use by other apps; a user who may not write the
+          // machine's settings still sends through the proxy
+          try
+          {
+            RegistryKey objLM = Registry.LocalMachine.CreateSubKey("SOFTWARE\\oblazo");
+            RegistryKey objKey = objLM.CreateSubKey("ProxySettings");
+            objKey.SetValue("Address", objProxy.Address);
+            objKey.SetValue("Port", objProxy.Port);
+            objKey.Close();
+            objLM.Close();
+          }
+          catch (Exception e) when (e is UnauthorizedAccessException || e is System.Security.SecurityException)
+          {
+          }
         }
 
 
-        // set proxy details
-        objHTTP.ProxyAddress = objProxy.Address + ":" + objProxy.Port.ToString();
+        // set proxy details, unless the caller's marker says there is none
+        if (!objProxy.Address.StartsWith("NOPROXY"))
+          objHTTP.ProxyAddress = objProxy.Address + ":" + objProxy.Port.ToString();
 
         // only set proxy user if set
         if (objProxy.UseCredentials)
