@@ -27,10 +27,8 @@ namespace ADACto12da
             writer.WriteLine("      hgl -999");
             writer.WriteLine("      ratio 0");
 
-            string x_value = Location.X.ToString();
-            string y_value = Location.Y.ToString();
-            writer.WriteLine("      x   " + x_value);
-            writer.WriteLine("      y   " + y_value);
+            writer.WriteLine("      x   " + Location.X.ToString());
+            writer.WriteLine("      y   " + Location.Y.ToString());
             writer.WriteLine("      z   " + Z.ToString());
             foreach (string key in additionals.Keys)
                 writer.WriteLine("      " + key + "   " + additionals[key].ToString());
@@ -53,16 +51,12 @@ namespace ADACto12da
                 if (child == null)
                     return pt;
 
-                string loc_xml = child.InnerText;
-                string[] items = loc_xml.Split(new char[] { ' ' });
+                string[] items = child.InnerText.Split(new char[] { ' ' });
                 if (items.Length != 2)
                     return pt;
 
-                double x = double.Parse(items[0]);
-                double y = double.Parse(items[1]);
-
-                pt.X = x;
-                pt.Y = y;
+                pt.X = double.Parse(items[0]);
+                pt.Y = double.Parse(items[1]);
 
                 return pt;
             }

@@ -44,7 +44,7 @@ namespace ADACto12da
                     break;
             }
             if (element == null)
-                 throw new Exception("Could not find top level Adac_Council node");
+                throw new Exception("Could not find top level Adac_Council node");
 
             XmlNodeList nodes = element.GetElementsByTagName("Stormwater");
             // The header declares -999 as the null value used by the fixed pit and string fields
@@ -101,16 +101,16 @@ namespace ADACto12da
         void print_network(ArrayList network_lines, StreamWriter writer)
         {
             Console.WriteLine("Printing 12da of network...");
-            int find_num = 1;
+            int line_num = 1;
             foreach (ArrayList line in network_lines) {
-                string name = find_num.ToString();
-                ++find_num;
-                Pipe temp = line[0] as Pipe;
-                if (temp != null) {
+                string name = line_num.ToString();
+                ++line_num;
+                Pipe first_pipe = line[0] as Pipe;
+                if (first_pipe != null) {
                     // A string named in the XML keeps that name; otherwise the string is numbered
                     // by its position in the list, starting at 1.
-                    if (temp.String_Name != "")
-                        name = temp.String_Name;
+                    if (first_pipe.String_Name != "")
+                        name = first_pipe.String_Name;
                 }
                 writer.WriteLine("string drainage {");
                 writer.WriteLine("   name \"" + name + "\"");
@@ -127,7 +127,6 @@ namespace ADACto12da
                 ArrayList printed_manholes = new ArrayList();
                 int ip = 0;
                 double chainage = 0.0;
-                double diameter = 0.0;
                 foreach (Pipe pipe in line) {
                     // The names are swapped on purpose: walking upstream, the pipe's downstream
                     // pit is reached first, so it is treated as the near end of this step.
@@ -136,7 +135,6 @@ namespace ADACto12da
                     Hashtable extra_params = new Hashtable();
                     Manhole manhole1 = manholes[up_name] as Manhole;
                     if (manhole1 != null) {
-                        diameter = manhole1.Diameter;
                         // A pit shared by consecutive pipes is written once; printed_manholes also
                         // fixes the vertex order used in the data block.
                         if (!printed_manholes.Contains(manhole1)) {
@@ -160,12 +158,8 @@ namespace ADACto12da
                         }
                     }
                 }
-                int count = 1;
-                foreach (Pipe pipe in line) {
-                    Hashtable extra_params = new Hashtable();
-                    pipe.Write(writer, extra_params);
-                    ++count;
-                }
+                foreach (Pipe pipe in line)
+                    pipe.Write(writer, new Hashtable());
                 writer.WriteLine();
                 writer.WriteLine("   data {");
                 // One data row per written pit, in the same order as the pit blocks, giving x, y
@@ -253,12 +247,12 @@ namespace ADACto12da
         {
             ArrayList end_pipes = new ArrayList();
             foreach (Pipe pipe in search_pipes) {
-                string downstream_guy = pipe.Downstream_Manhole_Name;
+                string downstream_name = pipe.Downstream_Manhole_Name;
                 bool found = false;
                 foreach (Pipe pipe2 in search_pipes) {
                     if (pipe2 == pipe)
                         continue;
-                    if ((pipe2.Upstream_Manhole_Name == downstream_guy) && (pipe2.String_Name == pipe.String_Name)) {
+                    if ((pipe2.Upstream_Manhole_Name == downstream_name) && (pipe2.String_Name == pipe.String_Name)) {
                         found = true;
                         break;
                     }

@@ -138,7 +138,7 @@ namespace ADACto12da
             writer.WriteLine("      flow_velocity 0");
             writer.WriteLine("      flow_volume   0");
             writer.WriteLine("      diameter   " + Diameter.ToString());
-            writer.WriteLine("      type   \"" + Type.ToString() + "\"");
+            writer.WriteLine("      type   \"" + Type + "\"");
             foreach (string key in additionals.Keys)
                 writer.WriteLine("      " + key + "   " + additionals[key].ToString());
             writer.WriteLine("   }");
