@@ -228,8 +228,7 @@ namespace BluetoothLib
 
 			_objStream = objService.Stream;
 
-			Address objAddress = objService.Address;
-			_strConnectedAddress = objAddress.ToString( );
+			_strConnectedAddress = objService.Address.ToString( );
 
 			return true;
 		}
