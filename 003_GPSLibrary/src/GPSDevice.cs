@@ -26,7 +26,7 @@ namespace GPSLibrary
         /// Setting up the gps device to provider from a basic text file
         /// </summary>
         /// <param name="strText">The file containing nmea data</param>
-        /// <param name="iInterval">The amount of time between pumping of each line from teh file</param>
+        /// <param name="iInterval">The amount of time between pumping of each line from the file</param>
         /// <returns>Success</returns>
         IResponse FromTextFile(string strText, int iInterval);
 
@@ -42,13 +42,13 @@ namespace GPSLibrary
         bool IsConnectionOk();
 
         /// <summary>
-        /// Opens a virtual port for a client to connect to the the GPS Library, returns the port opened, -1 if 
+        /// Opens a virtual port for a client to connect to the GPS Library, returns the port opened, -1 if 
         /// could not be opened
         /// </summary>
         int OpenVirtualPort();
 
         /// <summary>
-        /// Start the GPS read cycle - wil only work if FromXXX was called first
+        /// Start the GPS read cycle - will only work if FromXXX was called first
         /// </summary>
         /// <returns>Success</returns>
         IResponse Start();
@@ -221,10 +221,10 @@ namespace GPSLibrary
         [ComVisible(true)]
         public ISentenceBundle GetSentenceBundle()
         {
-             // The bundle marked as read is the one returned, even if a newer one is published
-             // meanwhile.
-             _consumed_bundle = _published_bundle;
-           return _consumed_bundle;
+            // The bundle marked as read is the one returned, even if a newer one is published
+            // meanwhile.
+            _consumed_bundle = _published_bundle;
+            return _consumed_bundle;
         }
 
         /// <summary>
@@ -259,8 +259,7 @@ namespace GPSLibrary
                 if (utc_time != _accumulation_time || utc_time == DateTime.MinValue)
                 {                    
                     // Push current collection to bundle
-                    SentenceBundle new_bundle = new SentenceBundle(_accumulating_sentences, _accumulation_time);
-                    _published_bundle = new_bundle;
+                    _published_bundle = new SentenceBundle(_accumulating_sentences, _accumulation_time);
 
                     // Set up new accumulation
                     _accumulating_sentences = new List<ISentence>();

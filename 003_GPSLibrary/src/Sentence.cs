@@ -125,7 +125,7 @@ namespace GPSLibrary
         }
 
         /// <summary>
-        /// Gets the the UTC time of the signal
+        /// Gets the UTC time of the signal
         /// </summary>
         [ComVisible(true)]
         public long GetUTCTime()

@@ -17,8 +17,7 @@ namespace GPSLibrary.NMEAReaders
         public SerialReader(GPSDevice device, string com_port, int baud)
             : base(device)
         {
-            string port = com_port;
-            _serial_port = new SerialPort(port, baud);
+            _serial_port = new SerialPort(com_port, baud);
             // RTS and DTR are raised before opening because some receivers do not transmit until
             // those lines are asserted.
             _serial_port.RtsEnable = true;
@@ -59,9 +58,9 @@ namespace GPSLibrary.NMEAReaders
                 // Any subscriptions from an earlier Start are removed first, so each chunk is
                 // handled once.
                 _serial_port.DataReceived -= new SerialDataReceivedEventHandler(HandleSerialData);
-                _serial_port.ErrorReceived -= new SerialErrorReceivedEventHandler(_serial_port_ErrorReceived);
+                _serial_port.ErrorReceived -= new SerialErrorReceivedEventHandler(HandleSerialError);
                 _serial_port.DataReceived += new SerialDataReceivedEventHandler(HandleSerialData);
-                _serial_port.ErrorReceived += new SerialErrorReceivedEventHandler(_serial_port_ErrorReceived);
+                _serial_port.ErrorReceived += new SerialErrorReceivedEventHandler(HandleSerialError);
                 _serial_port.Open();
                 
                 // Open normally throws on failure, so this check is a second guard, and both paths
@@ -79,7 +78,7 @@ namespace GPSLibrary.NMEAReaders
             return Response.Ok();
         }
 
-        void _serial_port_ErrorReceived(object sender, SerialErrorReceivedEventArgs e)
+        void HandleSerialError(object sender, SerialErrorReceivedEventArgs e)
         {
             throw new Exception("The method or operation is not implemented.");
         }
@@ -135,10 +134,10 @@ namespace GPSLibrary.NMEAReaders
                     {
                         string sub = raw_data.Substring(0, index);
                         _string_builder.Append(sub);
-                        // Example: for "ABC\r\n", index is 3 and nIndex is 5, which equals the
+                        // Example: for "ABC\r\n", index is 3 and next_index is 5, which equals the
                         // length, so nothing is left to carry over.
-                        int nIndex = index + 2;
-                        if (nIndex < raw_data.Length)
+                        int next_index = index + 2;
+                        if (next_index < raw_data.Length)
                             raw_data = raw_data.Substring(index + 2);
                         else
                             raw_data = ""; 

@@ -103,8 +103,8 @@ namespace GPSLibrary.NMEAReaders
                 {
                     string sub = data.Substring(0, index);
                     _string_builder.Append(sub);
-                    int nIndex = index + 2;
-                    if (nIndex < data.Length)
+                    int next_index = index + 2;
+                    if (next_index < data.Length)
                         data = data.Substring(index + 2);
                     else
                         data = "";
