@@ -66,8 +66,8 @@ namespace MiniDumpHandler
 
       // tell user files were saved
       string strMessage = "The following files have been saved to your desktop:";
-      strMessage += "\r\n" + strDmpNameStored + "";
-      strMessage += "\r\n" + strLogNameStored + "";
+      strMessage += "\r\n" + strDmpNameStored;
+      strMessage += "\r\n" + strLogNameStored;
       strMessage += "\r\n\r\n" + "Please email these to " + strEmailAddress + " for processing!";
 
       MessageBox.Show(strMessage, "oblazo Error", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -221,11 +221,11 @@ namespace MiniDumpHandler
 
       // thread stuff
       ThreadStart httpThread = new ThreadStart(httpWrap.Run);
-      Thread runThis = new Thread(httpThread);
-      runThis.Start();
+      Thread sendThread = new Thread(httpThread);
+      sendThread.Start();
 
       // keep alive while sending files
-      while (runThis.IsAlive)
+      while (sendThread.IsAlive)
       {
         Thread.Sleep(10);
         Application.DoEvents();
